@@ -126,7 +126,7 @@ namespace OneClickRestore
 			GetEncryptionKeyAndSalt(password, out theKey, out theIV);
 		
 			int numDiscarded;
-			byte[] encryptedEncryptionBytes = HexEncoding.GetBytes(encryptedEncryptionKey, out numDiscarded);
+			byte[] encryptedEncryptionBytes = GetBytes(encryptedEncryptionKey, out numDiscarded);
 			
 			// call central 3DES decrypt routine
 			byte[] encryptionKey = DecryptBytes(encryptedEncryptionBytes, theKey);
@@ -316,7 +316,7 @@ namespace OneClickRestore
 			string path = efileLocation.Remove(0,10).Replace("\\", "\\_store\\").Replace("//", "\\");
 
 			// Add the restore folder name at the begining of the path.
-			path = sourceDirectory.FullName + path;
+			path = sourceDirectory.FullName + path.Replace('\\', Path.DirectorySeparatorChar);
 
 			return path;
 		}

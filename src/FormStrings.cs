@@ -178,23 +178,22 @@ namespace OneClickRestore {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Error occured while restoring &quot;{0}&quot;..
+        ///   Looks up a localized string similar to Error occured while restoring the file..
         /// </summary>
         internal static string FileRestoreError_Text {
             get {
-                // Takes one argument, the item name, into {0}.
+                // Shown as it is, beside the file's name in the list of errors.
                 return ResourceManager.GetString("FileRestoreError.Text", resourceCulture);
             }
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} files restored, {1} folders restored!.
+        ///   Looks up a localized string similar to {0} files restored!.
         /// </summary>
         internal static string FilesRestored_Text {
             get {
-                // Takes two arguments, files first: string.Format(FilesRestored_Text, 12, 3)
-                // yields "12 files restored, 3 folders restored!". A translation that needs the
-                // folders first must put {1} before {0} rather than expect the arguments swapped.
+                // Takes one argument, the count of files: string.Format(FilesRestored_Text, 12)
+                // yields "12 files restored!".
                 return ResourceManager.GetString("FilesRestored.Text", resourceCulture);
             }
         }
@@ -220,6 +219,15 @@ namespace OneClickRestore {
                 // The stored text spans several lines and wraps {0} in quotes. Only one argument
                 // is filled.
                 return ResourceManager.GetString("InstallHotFix.Text", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View Support Solution.
+        /// </summary>
+        internal static string Here_Text {
+            get {
+                return ResourceManager.GetString("Here.Text", resourceCulture);
             }
         }
         
@@ -253,11 +261,11 @@ namespace OneClickRestore {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Cannot find associated backup job folder &quot;{0}&quot; on this computer!.
+        ///   Looks up a localized string similar to Cannot find the associated backup job folder on this computer!.
         /// </summary>
         internal static string InvalidBackupJobFolderMsg_Text {
             get {
-                // Takes one argument, the job folder, into {0}.
+                // Shown as it is, so it takes no argument.
                 return ResourceManager.GetString("InvalidBackupJobFolderMsg.Text", resourceCulture);
             }
         }
@@ -403,11 +411,11 @@ namespace OneClickRestore {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Drive &quot;{0}&quot; does not have enough space to perform this operation..
+        ///   Looks up a localized string similar to The restore drive does not have enough space to perform this operation..
         /// </summary>
         internal static string NotEnoughDiskSpaceMsg_Text {
             get {
-                // {0} takes the drive name.
+                // Shown as it is, so it takes no argument.
                 return ResourceManager.GetString("NotEnoughDiskSpaceMsg.Text", resourceCulture);
             }
         }
@@ -422,10 +430,11 @@ namespace OneClickRestore {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Processing File:.
+        ///   Looks up a localized string similar to Processing File:{0}{1} ({2}).
         /// </summary>
         internal static string ProcessingFile_Text {
             get {
+                // Takes the line break, the file's path and its size.
                 return ResourceManager.GetString("ProcessingFile.Text", resourceCulture);
             }
         }
@@ -464,7 +473,7 @@ namespace OneClickRestore {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Gartelix One-Click Restore.
+        ///   Looks up a localized string similar to Restore.
         /// </summary>
         internal static string Restore_Text {
             get {
@@ -500,10 +509,11 @@ namespace OneClickRestore {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The folder you selected does not exist.  A new folder will be created..
+        ///   Looks up a localized string similar to New Location: {0}.
         /// </summary>
         internal static string RestoredLocation_Text {
             get {
+                // Complete links the path from the first "{", so no brace may stand before {0}.
                 return ResourceManager.GetString("RestoredLocation.Text", resourceCulture);
             }
         }

@@ -92,7 +92,7 @@ namespace OneClickRestore
 		{
 			// Build the name to the OCRBranding XML file and try to load it
 			mInstallDir	= Directory.GetCurrentDirectory();
-			string brandingXmlFile	= Path.Combine(mInstallDir, @"config\OCRBranding.xml");
+			string brandingXmlFile	= Path.Combine(mInstallDir, Path.Combine("config", "OCRBranding.xml"));
 			// The result is assigned here rather than relying on the field GetXml writes. When
 			// loading fails, the field ends up null, so every getter falls back to its defaults.
 			mBrandingXml	= GetXml(brandingXmlFile);
@@ -115,7 +115,7 @@ namespace OneClickRestore
 				return false;
 
 			// Build the path to the image file
-			string imageFile	= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
+			string imageFile	= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
 			
 			// If the images exists, put it in
 			if (File.Exists(imageFile))
@@ -147,7 +147,7 @@ namespace OneClickRestore
 			// Build the path to the icon file
 			bool ret			= false;
 			// The icon path is read from the Image section under the key RestoreIcon.
-			string iconFile		= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, IconType.RestoreIcon.ToString(), string.Empty));
+			string iconFile		= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, IconType.RestoreIcon.ToString(), string.Empty));
 			
 			// If the image exists, put it in
 			if (File.Exists(iconFile))
@@ -220,7 +220,7 @@ namespace OneClickRestore
 				return false;
 
 			bool ret			= false;
-			string imageFile	= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, ImageType.AutoBackupLogo.ToString(), string.Empty));
+			string imageFile	= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, ImageType.AutoBackupLogo.ToString(), string.Empty));
 			if (File.Exists(imageFile))
 			{
 				Bitmap image		= new Bitmap(imageFile);
@@ -246,7 +246,7 @@ namespace OneClickRestore
 				return false;
 
 			bool ret			= false;
-			string imageFile	= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
+			string imageFile	= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
 			if (File.Exists(imageFile))
 			{
 				Bitmap image		= new Bitmap(imageFile);
@@ -277,7 +277,7 @@ namespace OneClickRestore
 				return false;
 
 			bool ret			= false;
-			string imageFile	= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
+			string imageFile	= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
 			if (File.Exists(imageFile))
 			{
 				Bitmap image		= new Bitmap(imageFile);
@@ -304,7 +304,7 @@ namespace OneClickRestore
 				return false;
 
 			bool ret			= false;
-			string imageFile	= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
+			string imageFile	= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
 			if (File.Exists(imageFile))
 			{
 				Bitmap image		= new Bitmap(imageFile);
@@ -325,7 +325,7 @@ namespace OneClickRestore
 				return false;
 
 			bool ret			= false;
-			string imageFile	= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, ImageType.ButtonImage.ToString(), string.Empty));
+			string imageFile	= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, ImageType.ButtonImage.ToString(), string.Empty));
 			if (File.Exists(imageFile))
 			{
 				Bitmap image		= new Bitmap(imageFile);
@@ -425,7 +425,7 @@ namespace OneClickRestore
 			if (mBrandingXml == null)
 				return null;
 
-			string imageFile	= Path.Combine(mInstallDir, @"config\" + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
+			string imageFile	= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(IMAGE_SECTION, iType.ToString(), string.Empty));
 			if (File.Exists(imageFile))
 			{
 				Bitmap image		= new Bitmap(imageFile);
@@ -462,7 +462,7 @@ namespace OneClickRestore
 			// means the font must be registered from the FontFile entry first.
 			if (f.Name != fontName)
 			{
-				string fontFileName		= Path.Combine(mInstallDir, @"config\" + GetXmlStr(FONT_SECTION, FontType.FontFile.ToString(), string.Empty));
+				string fontFileName		= Path.Combine(mInstallDir, "config" + Path.DirectorySeparatorChar + GetXmlStr(FONT_SECTION, FontType.FontFile.ToString(), string.Empty));
 				if (!File.Exists(fontFileName))
 					return false;
 

@@ -52,7 +52,7 @@ namespace OneClickRestore
 					string jobPath = select.JobPath;
 					// The search is case-sensitive. With no match, the full job path is kept and
 					// ReadMe.xml is looked for directly inside it.
-					int ndx = jobPath.IndexOf("\\Gartelix");
+					int ndx = jobPath.IndexOf(Path.DirectorySeparatorChar + "Gartelix");
 
 					if (ndx > -1)
 					{
@@ -60,7 +60,7 @@ namespace OneClickRestore
 						// X:\A\<marker>\Job1 becomes X:\A\<marker>. A folder whose name merely
 						// starts with the marker also matches and is cut right after the marker
 						// text.
-						jobPath = jobPath.Substring(0, ndx + "\\Gartelix".Length);
+						jobPath = jobPath.Substring(0, ndx + (Path.DirectorySeparatorChar + "Gartelix").Length);
 					}
 
 					file = Path.Combine(jobPath, mReadMeXML);
@@ -80,7 +80,7 @@ namespace OneClickRestore
 				}
 				else
 				{
-					s = new Settings(System.IO.Path.Combine("config\\", mBackMeUpXML));
+					s = new Settings(System.IO.Path.Combine("config", mBackMeUpXML));
 					cellID = s.GetSettingsStr("eSellerate", "eSellerId", string.Empty);
 					cultureInfo = System.Configuration.ConfigurationManager.AppSettings["CurrentUICulture"];
 					VersionInfo v = new VersionInfo();

@@ -970,10 +970,10 @@ namespace OneClickRestore
             string userDataPath = null;
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
 
-            string[] components = desktop.Split('\\');
+            string[] components = desktop.Split(Path.DirectorySeparatorChar);
 
             if (components.Length >= 2 && components[0] != null && components[1] != null)
-                userDataPath = string.Format(@"{0}\{1}", components[0], components[1]);
+                userDataPath = components[0] + Path.DirectorySeparatorChar + components[1];
 
             if (userDataPath == null) 
             {
@@ -1000,7 +1000,7 @@ namespace OneClickRestore
                 if (len > destDir.Length)
                     return;
 
-                int endIndex = destDir.Substring(len).IndexOf(@"\") + len;
+                int endIndex = destDir.Substring(len).IndexOf(Path.DirectorySeparatorChar) + len;
                 if (endIndex == (len - 1))
                     endIndex = destDir.Length;
 
@@ -1383,7 +1383,7 @@ namespace OneClickRestore
             int index = 0;
             // index adds each segment's length plus one for its separator. When the match is found
             // it points just past "Gartelix\".
-            foreach (string sub in path.Split('\\'))
+            foreach (string sub in path.Split(Path.DirectorySeparatorChar))
             {
                 index += sub.Length;
                 index++; // For the '\'
@@ -1396,7 +1396,7 @@ namespace OneClickRestore
             if (index > path.Length) return string.Empty;
 
             string rest = path.Substring(index);
-            int slashIndex = rest.IndexOf(@"\");
+            int slashIndex = rest.IndexOf(Path.DirectorySeparatorChar);
             // When nothing follows the plan segment, the whole path is already the plan path.
             if (slashIndex == -1) return path;
 

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+// The program's windows, working folder and branding are one per process: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Drives the program's windows as a user would: the windows run on the test's thread, a script
+/// on another thread waits for them and clicks.
+/// </summary>
+public static class Ui
+{
+	public static readonly object Lock = new object();
+	const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+	/// <summary>
+	/// A new empty folder, made the working folder, as the program is started in it.
+	/// </summary>
+	public static string NewFolder()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "ocr-test-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		Directory.SetCurrentDirectory(dir);
+		return dir;
+	}
+
+	/// <summary>
+	/// Runs start on this thread (it shows the windows) and script on another; when the script
+	/// ends, every window left is closed. A failure of the script fails the test.
+	/// </summary>
+	public static void Run(Action start, Action script)
+	{
+		Exception error = null;
+		Thread t = new Thread(delegate ()
+		{
+			try { script(); }
+			catch (Exception e) { error = e; }
+			foreach (Form f in Forms())
+				f.BeginInvoke(new MethodInvoker(f.Close));
+		});
+		t.Start();
+		start();
+		t.Join();
+		if (error != null)
+			throw new Exception("Script failed", error);
+	}
+
+	public static List<Form> Forms()
+	{
+		List<Form> forms = new List<Form>();
+		lock (Lock)
+			foreach (Form f in Application.OpenForms)
+				forms.Add(f);
+		return forms;
+	}
+
+	/// <summary>
+	/// Waits for a shown window whose type name is name.
+	/// </summary>
+	public static Form Wait(string name)
+	{
+		for (int i = 0; i < 400; i++)
+		{
+			foreach (Form f in Forms())
+				if (f.GetType().Name == name && f.IsHandleCreated && (bool)f.Invoke(new Func<bool>(() => f.Visible)))
+					return f;
+			Thread.Sleep(50);
+		}
+		throw new TimeoutException("No window " + name);
+	}
+
+	/// <summary>
+	/// Waits for a message box and answers it with the button of that text; returns its text.
+	/// </summary>
+	public static string Answer(string button)
+	{
+		Form box = Wait("MessageBoxForm");
+		string text = (string)Get(box, "msgbox_text");
+		foreach (Button b in (Button[])Get(box, "buttons"))
+			if (b != null && b.Text.Replace("&", "") == button)
+				Click(b);
+		Gone(box);
+		return text;
+	}
+
+	/// <summary>
+	/// Waits until a window has closed, so the next click reaches the window below it.
+	/// </summary>
+	public static void Gone(Form form)
+	{
+		for (int i = 0; i < 400 && Forms().Contains(form); i++)
+			Thread.Sleep(50);
+		Thread.Sleep(100);
+	}
+
+	public static T On<T>(Control c, Func<T> f)
+	{
+		return (T)c.Invoke(f);
+	}
+
+	public static void Click(Button b)
+	{
+		b.BeginInvoke(new MethodInvoker(b.PerformClick));
+	}
+
+	public static object Get(object o, string field)
+	{
+		return o.GetType().GetField(field, Any).GetValue(o);
+	}
+
+	public static T Control<T>(object form, string field) where T : Control
+	{
+		return (T)Get(form, field);
+	}
+}
