@@ -146,7 +146,6 @@ namespace OneClickRestore
             // 
             this.mOKButton.BackColor = System.Drawing.SystemColors.Control;
             this.mOKButton.Cursor = System.Windows.Forms.Cursors.Hand;
-            this.mOKButton.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.mOKButton.FlatAppearance.BorderSize = 0;
             resources.ApplyResources(this.mOKButton, "mOKButton");
             this.mOKButton.ForeColor = System.Drawing.Color.Black;
@@ -219,9 +218,12 @@ namespace OneClickRestore
                 }
                 // Selecting the whole entry lets the next attempt overwrite it.
                 mPassword.SelectAll();
-                // Resetting DialogResult keeps the dialog open, because the OK button's own
-                // DialogResult would otherwise close it on a wrong password.
-                DialogResult = DialogResult.None;
+            }
+            // The OK button has no DialogResult of its own, so only a valid password closes the
+            // dialog; a wrong one leaves it open.
+            else
+            {
+                DialogResult = DialogResult.OK;
             }
         }
 	}

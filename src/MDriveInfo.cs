@@ -59,7 +59,7 @@ namespace OneClickRestore
 				return;
 			}
 
-			if (!rootpath.EndsWith(@"\"))
+			if (!rootpath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
 				rootpath += System.IO.Path.DirectorySeparatorChar;
 			
 			DirectoryInfo rootDirInfo = new DirectoryInfo(rootpath);

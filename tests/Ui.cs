@@ -39,8 +39,14 @@ public static class Ui
 		{
 			try { script(); }
 			catch (Exception e) { error = e; }
-			foreach (Form f in Forms())
-				f.BeginInvoke(new MethodInvoker(f.Close));
+			List<Form> left = Forms();
+			left.Reverse();
+			foreach (Form f in left)
+			{
+				try { f.BeginInvoke(new MethodInvoker(f.Close)); }
+				catch (InvalidOperationException) { continue; }	// closed meanwhile
+				Gone(f);
+			}
 		});
 		t.Start();
 		start();

@@ -1,0 +1,351 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using OneClickRestore;
+using Xunit;
+
+public class RestoreTests
+{
+	static readonly DateTime Time = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+
+	/// <summary>
+	/// Starts the wizard in the working folder and runs script with it open.
+	/// </summary>
+	static void Wizard(Action<OneClickRestoreWizard> script)
+	{
+		OneClickRestoreWizard wizard = null;
+		DBG.AddListener("GartelixOneClickRestore.exe.log");
+		Ui.Run(delegate { wizard = new OneClickRestoreWizard(); Application.Run(wizard); },
+			delegate { script((OneClickRestoreWizard)Ui.Wait("OneClickRestoreWizard")); });
+	}
+
+	static Selection Selection(Form wizard)
+	{
+		return (Selection)Ui.Control<Frame>(wizard, "mFrame").HomePage;
+	}
+
+	/// <summary>
+	/// Clicks a link or radio button of Selection that opens the folder dialog, and chooses path in it.
+	/// </summary>
+	static void ChooseFolder(Form wizard, string control, string path)
+	{
+		Selection selection = Selection(wizard);
+		Control c = Ui.Control<Control>(selection, control);
+		c.BeginInvoke(new MethodInvoker(delegate
+		{
+			if (c is System.Windows.Forms.LinkLabel)
+				typeof(Selection).GetMethod("DoSelectJobFolder", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(selection, null);
+			else
+				((RadioButton)c).PerformClick();
+		}));
+		FolderBrowserDialog dialog = (FolderBrowserDialog)Ui.Get(selection, "mFolderBrowserDialog");
+		Form form = Ui.Wait("DialogForm");
+		TreeView tree = Ui.Control<TreeView>(dialog, "folderBrowserTreeView");
+		Ui.On(form, delegate
+		{
+			TreeNode node = (TreeNode)Activator.CreateInstance(tree.GetType().DeclaringType.GetNestedType("FBTreeNode", BindingFlags.NonPublic), new object[] { path });
+			node.GetType().GetProperty("RealPath").SetValue(node, path);
+			tree.Nodes[0].Nodes.Add(node);
+			tree.SelectedNode = node;
+			return node;
+		});
+		Ui.Click(Ui.Control<Button>(dialog, "okButton"));
+		Ui.Gone(form);
+	}
+
+	static Complete Restore(Form wizard)
+	{
+		Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
+		for (int i = 0; i < 400; i++)
+		{
+			Complete page = Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete;
+			if (page != null)
+				return page;
+			System.Threading.Thread.Sleep(50);
+		}
+		throw new TimeoutException("No Complete page");
+	}
+
+	static string LinkText(Form wizard)
+	{
+		return Ui.Control<Control>(Selection(wizard), "mJobLocationLinkLabel").Text;
+	}
+
+	/// <summary>
+	/// Answers each overwrite prompt with the button answer gives for the file it names, until
+	/// the Complete page shows; returns the files asked about.
+	/// </summary>
+	static string Overwrite(Form wizard, Func<string, string> answer, out Complete complete)
+	{
+		string asked = "";
+		Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
+		for (int i = 0; i < 400; i++)
+		{
+			complete = Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete;
+			if (complete != null)
+				return asked;
+			foreach (Form f in Ui.Forms())
+				if (f is OverwriteFileDlg && f.IsHandleCreated)
+				{
+					string file = Path.GetFileName(Ui.Control<Label>(f, "FileExists").Text.Split('"')[1]);
+					asked += file + " ";
+					Ui.Click(Ui.Control<Button>(f, answer(file)));
+					Ui.Gone(f);
+				}
+			System.Threading.Thread.Sleep(50);
+		}
+		throw new TimeoutException("No Complete page");
+	}
+
+	static void Type(Form dialog, string field, string text)
+	{
+		TextBox box = Ui.Control<TextBox>(dialog, field);
+		Ui.On(box, () => box.Text = text);
+	}
+
+	[Fact]
+	public void PlainJobRestoresToANewFolderWithTimesAndAttributes()
+	{
+		string dir = Ui.NewFolder();
+		Backup backup = new Backup(dir, "Plan1", null, null);
+		byte[] a = backup.Add("C_/data/a.txt", "a", FileAttributes.ReadOnly, Time);
+		byte[] b = backup.Add("C_/data/sub/b.txt", "b", FileAttributes.Normal, Time.AddDays(1));
+		File.WriteAllText(Path.Combine(backup.Plan, "C_/data/manifest.db3"), "x");
+		File.WriteAllText(Path.Combine(backup.Plan, "C_/data/a.txt@2020-01-01T01;02;03"), "x");
+		string target = Path.Combine(dir, "target");
+		Directory.CreateDirectory(target);
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			ChooseFolder(wizard, "mNewRestoreLocRadioBtn", target);
+			Complete complete = Restore(wizard);
+			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(complete, "mRestoreStatus").Text);
+			Assert.Equal("New Location: " + target, Ui.Control<Control>(complete, "mRestoreLocation").Text);
+		});
+		Assert.Equal(a, File.ReadAllBytes(Path.Combine(target, "C_/data/a.txt")));
+		Assert.Equal(b, File.ReadAllBytes(Path.Combine(target, "C_/data/sub/b.txt")));
+		Assert.Equal(Time, File.GetLastWriteTimeUtc(Path.Combine(target, "C_/data/a.txt")));
+		Assert.Equal(FileAttributes.ReadOnly, File.GetAttributes(Path.Combine(target, "C_/data/a.txt")) & FileAttributes.ReadOnly);
+		Assert.Equal(new[] { "a.txt" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(target, "C_/data")), Path.GetFileName));
+	}
+
+	[Fact]
+	public void StartedInABackupItRestoresToTheOriginalLocation()
+	{
+		string dir = Ui.NewFolder();
+		Backup backup = new Backup(dir, "Plan1", null, null);
+		byte[] a = backup.Add("C_/data/a.txt", "a", FileAttributes.Normal, Time);
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			Assert.Equal(backup.Plan, LinkText(wizard));
+			Complete complete = Restore(wizard);
+			Assert.Equal("Original Location:", Ui.Control<Control>(complete, "mRestoreLocation").Text);
+		});
+		Assert.Equal(a, File.ReadAllBytes(Path.Combine(dir, "C:/data/a.txt")));
+	}
+
+	[Fact]
+	public void TheJobLinkFindsThePlanOfAnyFolderChosen()
+	{
+		string dir = Ui.NewFolder();
+		Backup one = new Backup(Path.Combine(dir, "one"), "Plan1", null, null);
+		one.Add("C_/data/sub/a.txt", "a", FileAttributes.Normal, Time);
+		Backup two = new Backup(Path.Combine(dir, "two"), "PlanA", null, null);
+		Backup planB = new Backup(Path.Combine(dir, "two"), "PlanB", null, null);
+		Directory.CreateDirectory(Path.Combine(dir, "empty"));
+		string sub = Path.Combine(one.Plan, "C_/data/sub");
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			ChooseFolder(wizard, "mJobLocationLinkLabel", one.Gartelix);
+			Assert.Contains(one.Plan, Ui.Answer("OK"));
+			Assert.Equal(one.Plan, LinkText(wizard));
+
+			ChooseFolder(wizard, "mJobLocationLinkLabel", sub);
+			Form confirm = Ui.Wait("SubFolderConfirm");
+			Assert.Contains(sub, Ui.Control<Label>(confirm, "mSubFolderRestorePrompt").Text);
+			Ui.Click(Ui.Control<Button>(confirm, "mRestoreSubFolderBtn"));
+			Ui.Gone(confirm);
+			Assert.Equal(sub, LinkText(wizard));
+			ChooseFolder(wizard, "mJobLocationLinkLabel", sub);
+			confirm = Ui.Wait("SubFolderConfirm");
+			Assert.Contains("Plan1", Ui.Control<Label>(confirm, "mBackupPlanLabel").Text);
+			Ui.Click(Ui.Control<Button>(confirm, "mRestoreBackupPlan"));
+			Ui.Gone(confirm);
+			Assert.Equal(one.Plan, LinkText(wizard));
+
+			ChooseFolder(wizard, "mJobLocationLinkLabel", Path.Combine(dir, "two"));
+			Form select = Ui.Wait("SelectBackupPlan");
+			Ui.Click(Ui.Control<Button>(select, "mOKButton"));
+			Assert.Equal("Please make a selection from the list of available backup jobs.", Ui.Answer("OK"));
+			ListBox plans = Ui.Control<ListBox>(select, "mPlanList");
+			Ui.On(plans, () => plans.SelectedIndex = plans.Items.IndexOf("PlanB"));
+			Ui.Click(Ui.Control<Button>(select, "mOKButton"));
+			Ui.Gone(select);
+			Assert.Equal(planB.Plan, LinkText(wizard));
+
+			ChooseFolder(wizard, "mJobLocationLinkLabel", Path.Combine(two.Gartelix, "_temp/x"));
+			Assert.Contains(two.Gartelix, Ui.Answer("OK"));
+			Assert.Equal(two.Gartelix, LinkText(wizard));
+
+			ChooseFolder(wizard, "mJobLocationLinkLabel", Path.Combine(dir, "empty"));
+			Assert.Equal("Cannot find the associated backup job folder on this computer!", Ui.Answer("OK"));
+			Assert.Equal(two.Gartelix, LinkText(wizard));
+		});
+	}
+
+	[Fact]
+	public void OverwritePromptAnswersYesYesToAllNoAndCancel()
+	{
+		string dir = Ui.NewFolder();
+		Backup backup = new Backup(dir, "Plan1", null, null);
+		foreach (string file in new[] { "C_/w/x/y/a.txt", "C_/w/x/b.txt", "C_/w/c.txt", "C_/w/e.txt" })
+		{
+			backup.Add(file, "new", FileAttributes.Normal, Time);
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file.Replace("C_", "C:"))));
+			File.WriteAllText(Path.Combine(dir, file.Replace("C_", "C:")), "old");
+		}
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			Complete complete;
+			string asked = Overwrite(wizard, f => f == "a.txt" ? "mNoButton" : f == "b.txt" ? "mYesButton" : "mYesToAllButton", out complete);
+			Assert.Matches("^a.txt b.txt [ce].txt $", asked);
+			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(complete, "mRestoreStatus").Text);
+			Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "C:/w/x/y/a.txt")));
+			foreach (string file in new[] { "C:/w/x/b.txt", "C:/w/c.txt", "C:/w/e.txt" })
+				Assert.Equal("new", File.ReadAllText(Path.Combine(dir, file)));
+
+			Ui.Click(Ui.Control<Button>(wizard, "mButton1"));
+			File.WriteAllText(Path.Combine(dir, "C:/w/x/b.txt"), "old");
+			asked = Overwrite(wizard, f => "mCancelButton", out complete);
+			Assert.Equal("a.txt ", asked);
+			Assert.Equal("RESTORE CANCELLED", Ui.Control<Label>(complete, "mRestoreStatus").Text);
+			Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "C:/w/x/b.txt")));
+		});
+	}
+
+	[Fact]
+	public void Version2JobAsksForThePasswordUntilItIsRight()
+	{
+		string dir = Ui.NewFolder();
+		Backup backup = new Backup(dir, "Plan1", "data key", "secret");
+		byte[] a = backup.Add("C_/data/a.txt", "encrypted a", FileAttributes.Normal, Time);
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
+			Form dialog = Ui.Wait("GetPasswordDialog");
+			Type(dialog, "mPassword", "wrong");
+			Ui.Click(Ui.Control<Button>(dialog, "mOKButton"));
+			PictureBox alert = Ui.Control<PictureBox>(dialog, "mAlertPic");
+			for (int i = 0; i < 100 && !Ui.On(dialog, () => alert.Visible); i++)
+				System.Threading.Thread.Sleep(50);
+			Assert.Equal("Invalid Password", Ui.On(dialog, () => dialog.Text));
+			Type(dialog, "mPassword", "secret");
+			Ui.Click(Ui.Control<Button>(dialog, "mOKButton"));
+			Ui.Gone(dialog);
+			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(Restore(wizard), "mRestoreStatus").Text);
+		});
+		Assert.Equal(a, File.ReadAllBytes(Path.Combine(dir, "C:/data/a.txt")));
+	}
+
+	[Fact]
+	public void Version1JobTakesTheProductKeyFromTheRegistryElseAsksForIt()
+	{
+		string key = "ABCDEFGHIJ-1111-2222-3333-4444-5555";
+		string dir = Ui.NewFolder();
+		Backup backup = new Backup(dir, "Plan1", key, null);
+		byte[] a = backup.Add("C_/data/a.txt", "v1 a", FileAttributes.Normal, Time);
+		string keyPath = @".DEFAULT\" + System.Configuration.ConfigurationManager.AppSettings["Gartelix.RegistryBase"] + @"\CurrentVersion";
+		using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.Users.CreateSubKey(keyPath))
+			k.SetValue("ProductKey", key);
+		try
+		{
+			Wizard(wizard => Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(Restore(wizard), "mRestoreStatus").Text));
+		}
+		finally
+		{
+			Microsoft.Win32.Registry.Users.DeleteSubKeyTree(keyPath);
+		}
+		Assert.Equal(a, File.ReadAllBytes(Path.Combine(dir, "C:/data/a.txt")));
+
+		File.Delete(Path.Combine(dir, "C:/data/a.txt"));
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
+			Form form = Ui.Wait("SerialNumberForm");
+			string[] parts = key.Split('-');
+			for (int i = 0; i < 6; i++)
+				Type(form, "mSerialTextBox" + (i + 1), parts[i]);
+			Ui.Click(Ui.Control<Button>(form, "mOKButton"));
+			Ui.Gone(form);
+			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(Restore(wizard), "mRestoreStatus").Text);
+		});
+		Assert.Equal(a, File.ReadAllBytes(Path.Combine(dir, "C:/data/a.txt")));
+	}
+
+	[Fact]
+	public void ClosingTheProgressWindowCancelsTheRestore()
+	{
+		string dir = Ui.NewFolder();
+		Backup backup = new Backup(dir, "Plan1", null, null);
+		backup.Add("C_/w/x/a.txt", "new", FileAttributes.Normal, Time);
+		backup.Add("C_/w/b.txt", "new", FileAttributes.Normal, Time);
+		Directory.CreateDirectory(Path.Combine(dir, "C:/w/x"));
+		File.WriteAllText(Path.Combine(dir, "C:/w/x/a.txt"), "old");
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			Complete complete;
+			Overwrite(wizard, delegate (string file)
+			{
+				Form progress = Ui.Wait("ProgressWindow");
+				progress.BeginInvoke(new MethodInvoker(progress.Close));
+				while (!((IProgressCallback)progress).IsAborting)
+					System.Threading.Thread.Sleep(50);
+				return "mYesButton";
+			}, out complete);
+			Assert.Equal("RESTORE CANCELLED", Ui.Control<Label>(complete, "mRestoreStatus").Text);
+		});
+		Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "C:/w/x/a.txt")));
+		Assert.False(File.Exists(Path.Combine(dir, "C:/w/b.txt")));
+	}
+
+	[Fact]
+	public void CompleteListsErrorsOpensTheFolderGoesBackAndExits()
+	{
+		string dir = Ui.NewFolder();
+		Backup backup = new Backup(dir, "Plan1", null, null);
+		backup.Add("C_/data/a.txt", "a", FileAttributes.Normal, Time);
+		string target = Path.Combine(dir, "target");
+		Directory.CreateDirectory(Path.Combine(target, "C_/data"));
+		// a link into a missing folder: the file cannot be written
+		System.Diagnostics.Process.Start("ln", "-s /nonexistent/a.txt " + Path.Combine(target, "C_/data/a.txt")).WaitForExit();
+		string stubLog = Path.Combine(dir, "stub.log");
+		Environment.SetEnvironmentVariable("OCR_STUB_LOG", stubLog);
+		Wizard(delegate (OneClickRestoreWizard wizard)
+		{
+			ChooseFolder(wizard, "mNewRestoreLocRadioBtn", target);
+			Complete complete;
+			Overwrite(wizard, f => "mYesButton", out complete);
+			Assert.Equal("RESTORE ERROR", Ui.Control<Label>(complete, "mRestoreStatus").Text);
+			ListView list = Ui.Control<ListView>(complete, "mRestoreMsgList");
+			Assert.Equal(Path.Combine(target, "C_/data/a.txt"), Ui.On(list, () => list.Items[0].Text));
+			Assert.Equal("Error occured while restoring the file.", Ui.On(list, () => list.Items[0].SubItems[1].Text));
+			Ui.On(list, () => list.Items[0].Selected = true);
+			Assert.NotEmpty(Ui.Control<TextBox>(complete, "mRestoreMsgDetails").Text);
+
+			MethodInfo clicked = typeof(Complete).GetMethod("mRestoreLocation_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance);
+			Ui.On(complete, () => clicked.Invoke(complete, new object[] { null, null }));
+			Assert.Equal("ShellExecute explore \"" + target + "\"  show=1\n", File.ReadAllText(stubLog));
+
+			Ui.Click(Ui.Control<Button>(wizard, "mButton1"));
+			for (int i = 0; i < 100 && !(Ui.Control<Frame>(wizard, "mFrame").CurrentPage is Selection); i++)
+				System.Threading.Thread.Sleep(50);
+			Assert.Equal("Restore", Ui.Control<Button>(wizard, "mButton2").Text);
+			Restore(wizard);
+			Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
+			Ui.Gone(wizard);
+			Assert.Empty(Ui.Forms());
+		});
+		Environment.SetEnvironmentVariable("OCR_STUB_LOG", null);
+	}
+}
