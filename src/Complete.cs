@@ -371,7 +371,8 @@ namespace OneClickRestore
 
             if (str == null)
             {
-                toolTip1.Show(string.Empty, this.mRestoreMsgList);
+                // Away from the rows no tip shows.
+                toolTip1.Hide(this.mRestoreMsgList);
             }
             else
             {

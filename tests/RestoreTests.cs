@@ -18,7 +18,13 @@ public class RestoreTests
 		OneClickRestoreWizard wizard = null;
 		DBG.AddListener("GartelixOneClickRestore.exe.log");
 		Ui.Run(delegate { wizard = new OneClickRestoreWizard(); Application.Run(wizard); },
-			delegate { script((OneClickRestoreWizard)Ui.Wait("OneClickRestoreWizard")); });
+			delegate
+			{
+				OneClickRestoreWizard shown = (OneClickRestoreWizard)Ui.Wait("OneClickRestoreWizard");
+				while (Ui.On(shown, () => Ui.Control<Frame>(shown, "mFrame").CurrentPage) == null)
+					System.Threading.Thread.Sleep(50);
+				script(shown);
+			});
 	}
 
 	static Selection Selection(Form wizard)
@@ -58,10 +64,18 @@ public class RestoreTests
 	static Complete Restore(Form wizard)
 	{
 		Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
+		return Completed(wizard);
+	}
+
+	/// <summary>
+	/// Waits for the Complete page to show the restore's outcome.
+	/// </summary>
+	static Complete Completed(Form wizard)
+	{
 		for (int i = 0; i < 400; i++)
 		{
-			Complete page = Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete;
-			if (page != null)
+			Complete page = Ui.On(wizard, () => Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete);
+			if (page != null && Ui.On(wizard, () => Ui.Control<Label>(page, "mRestoreStatus").Text) != "")
 				return page;
 			System.Threading.Thread.Sleep(50);
 		}
@@ -70,7 +84,7 @@ public class RestoreTests
 
 	static string LinkText(Form wizard)
 	{
-		return Ui.Control<Control>(Selection(wizard), "mJobLocationLinkLabel").Text;
+		return Ui.On(wizard, () => Ui.Control<Control>(Selection(wizard), "mJobLocationLinkLabel").Text);
 	}
 
 	/// <summary>
@@ -83,8 +97,9 @@ public class RestoreTests
 		Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
 		for (int i = 0; i < 400; i++)
 		{
-			complete = Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete;
-			if (complete != null)
+			Complete page = Ui.On(wizard, () => Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete);
+			complete = page;
+			if (page != null && Ui.On(wizard, () => Ui.Control<Label>(page, "mRestoreStatus").Text) != "")
 				return asked;
 			foreach (Form f in Ui.Forms())
 				if (f is OverwriteFileDlg && f.IsHandleCreated)
@@ -243,7 +258,7 @@ public class RestoreTests
 			Type(dialog, "mPassword", "secret");
 			Ui.Click(Ui.Control<Button>(dialog, "mOKButton"));
 			Ui.Gone(dialog);
-			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(Restore(wizard), "mRestoreStatus").Text);
+			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(Completed(wizard), "mRestoreStatus").Text);
 		});
 		Assert.Equal(a, File.ReadAllBytes(Path.Combine(dir, "C:/data/a.txt")));
 	}
@@ -278,7 +293,7 @@ public class RestoreTests
 				Type(form, "mSerialTextBox" + (i + 1), parts[i]);
 			Ui.Click(Ui.Control<Button>(form, "mOKButton"));
 			Ui.Gone(form);
-			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(Restore(wizard), "mRestoreStatus").Text);
+			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(Completed(wizard), "mRestoreStatus").Text);
 		});
 		Assert.Equal(a, File.ReadAllBytes(Path.Combine(dir, "C:/data/a.txt")));
 	}
@@ -332,6 +347,10 @@ public class RestoreTests
 			Assert.Equal("Error occured while restoring the file.", Ui.On(list, () => list.Items[0].SubItems[1].Text));
 			Ui.On(list, () => list.Items[0].Selected = true);
 			Assert.NotEmpty(Ui.Control<TextBox>(complete, "mRestoreMsgDetails").Text);
+			// the pointer over a row shows its tip, and away from the rows hides it
+			MethodInfo move = typeof(Complete).GetMethod("mRestoreMsgList_MouseMove", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (int y in new[] { Ui.On(list, () => list.Items[0].Position.Y + 2), Ui.On(list, () => list.Height - 4) })
+				Ui.On(list, () => move.Invoke(complete, new object[] { list, new MouseEventArgs(MouseButtons.None, 0, 5, y, 0) }));
 
 			MethodInfo clicked = typeof(Complete).GetMethod("mRestoreLocation_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance);
 			Ui.On(complete, () => clicked.Invoke(complete, new object[] { null, null }));

@@ -18,9 +18,11 @@ public class StartTests
 			Form wizard = Ui.Wait("OneClickRestoreWizard");
 			Frame frame = Ui.Control<Frame>(wizard, "mFrame");
 			Button cancel = Ui.Control<Button>(wizard, "mButton1"), restore = Ui.Control<Button>(wizard, "mButton2");
+			while (Ui.On(wizard, () => frame.CurrentPage) == null)
+				System.Threading.Thread.Sleep(50);
 			Assert.IsType<Selection>(frame.CurrentPage);
-			Assert.Equal("Cancel", cancel.Text);
-			Assert.Equal("Restore", restore.Text);
+			Assert.Equal("Cancel", Ui.On(wizard, () => cancel.Text));
+			Assert.Equal("Restore", Ui.On(wizard, () => restore.Text));
 
 			Process second = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(OneClickRestoreWizard).Assembly.Location + "\"") { UseShellExecute = false, WorkingDirectory = dir });
 			Assert.True(second.WaitForExit(30000));

@@ -30,7 +30,7 @@ public static class Ui
 
 	/// <summary>
 	/// Runs start on this thread (it shows the windows) and script on another; when the script
-	/// ends, every window left is closed. A failure of the script fails the test.
+	/// ends, every window left is closed. A failure of either fails the test.
 	/// </summary>
 	public static void Run(Action start, Action script)
 	{
@@ -49,7 +49,8 @@ public static class Ui
 			}
 		});
 		t.Start();
-		start();
+		try { start(); }
+		catch (Exception e) { error = e; }
 		t.Join();
 		if (error != null)
 			throw new Exception("Script failed", error);
@@ -105,11 +106,15 @@ public static class Ui
 
 	public static T On<T>(Control c, Func<T> f)
 	{
+		for (int i = 0; i < 200 && !c.IsHandleCreated; i++)
+			Thread.Sleep(50);
 		return (T)c.Invoke(f);
 	}
 
 	public static void Click(Button b)
 	{
+		for (int i = 0; i < 200 && !b.IsHandleCreated; i++)
+			Thread.Sleep(50);
 		b.BeginInvoke(new MethodInvoker(b.PerformClick));
 	}
 
