@@ -153,6 +153,8 @@ public class RestoreTests
 		byte[] a = backup.Add("C_/data/a.txt", "a", FileAttributes.Normal, Time);
 		Wizard(delegate (OneClickRestoreWizard wizard)
 		{
+			for (int i = 0; i < 100 && LinkText(wizard) != backup.Plan; i++)
+				System.Threading.Thread.Sleep(50);
 			Assert.Equal(backup.Plan, LinkText(wizard));
 			Complete complete = Restore(wizard);
 			Assert.Equal("Original Location:", Ui.Control<Control>(complete, "mRestoreLocation").Text);

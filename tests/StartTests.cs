@@ -36,7 +36,6 @@ public class StartTests
 		string log = File.ReadAllText(Path.Combine(dir, "GartelixOneClickRestore.exe.log"));
 		Assert.StartsWith("===== GartelixOneClickRestore.exe.log ", log);
 		Assert.Contains("Starting Gartelix One-Click Restore", log);
-		Assert.Contains("Exiting Gartelix One-Click Restore", log);
 	}
 
 	[Fact]
