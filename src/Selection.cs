@@ -446,6 +446,16 @@ namespace OneClickRestore
         }
 
         /// <summary>
+        /// Shows a message or dialog of the restore's worker thread on this page's own thread:
+        /// under Mono, a window of a worker thread may not get its clicks, and windows of two
+        /// threads drawing at once can crash the process.
+        /// </summary>
+        private DialogResult ShowOnPageThread(Func<DialogResult> show)
+        {
+            return (DialogResult)this.Invoke(show);
+        }
+
+        /// <summary>
         /// Runs on a worker thread. The thread's UI culture is set again because culture settings
         /// do not carry over from the form thread. Each early return sets bCancelRestore or
         /// bUserCancelled so GoNextPage can tell the outcome; the user-cancel path had already set
@@ -471,10 +481,10 @@ namespace OneClickRestore
                 if (this.mBackupRootPath == string.Empty)
                 {
                     bCancelRestore = true;
-                    MessageBox.Show(this.Parent, 
+                    ShowOnPageThread(() => MessageBox.Show(this.Parent, 
                         resourcesFormStrings.GetString("InvalidBackupJobFolderMsg.Text"),
                         resourcesFormStrings.GetString("InvalidBackupJobFolderCaption.Text"), 
-                        MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning));
                     DBG.INFO("Selection::DoOneClickRestoreProc() - Invalid Backup Job folder selected - " + mJobPath);
                     return;
                 }
@@ -488,9 +498,9 @@ namespace OneClickRestore
                 if (!this.HasEnoughSpace())
                 {
                     bCancelRestore = true;
-                    MessageBox.Show(this.Parent, resourcesFormStrings.GetString("NotEnoughDiskSpaceMsg.Text"),
+                    ShowOnPageThread(() => MessageBox.Show(this.Parent, resourcesFormStrings.GetString("NotEnoughDiskSpaceMsg.Text"),
                         resourcesFormStrings.GetString("NotEnoughDiskSpaceCaption.Text"),
-                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBoxButtons.OK, MessageBoxIcon.Error));
                     DBG.ERROR("Selection::DoOneClickRestoreProc() - Not enough disk space");
                     return;
                 }
@@ -510,7 +520,7 @@ namespace OneClickRestore
             catch (Exception ex)
             {
                 bCancelRestore = true;
-                MessageBox.Show(ex.ToString());
+                ShowOnPageThread(() => MessageBox.Show(ex.ToString()));
                 DBG.ERROR("Selection::DoOneClickRestoreProc() - " + ex.ToString());
             }
             finally
@@ -598,7 +608,7 @@ namespace OneClickRestore
             {
                 OverwriteFileDlg dlg = new OverwriteFileDlg(destFileName);
 
-                DialogResult result = dlg.ShowDialog();
+                DialogResult result = ShowOnPageThread(dlg.ShowDialog);
                 if (dlg.Result == "YesToAll")
                     bOverwriteAll = true;
                 else if (dlg.Result != "Yes")
@@ -767,7 +777,7 @@ namespace OneClickRestore
                         if (progressCallback != null)
                             this.progressCallback.SetText(
                                 string.Format(resourcesFormStrings.GetString("ProcessingFile.Text", ci),
-                                "\n\n", file.FullName, BytesToKBMBGB((ulong)(file.Length * 1024))));
+                                "\n\n", file.FullName, BytesToKBMBGB((ulong)file.Length)));
 
                         if (progressCallback.IsAborting)
                             return;
@@ -919,7 +929,7 @@ namespace OneClickRestore
                     else
                     {
                         SerialNumberForm formSerial = new SerialNumberForm();
-                        formSerial.ShowDialog();
+                        ShowOnPageThread(formSerial.ShowDialog);
                         // Cancel stops the whole restore without throwing, so this file is neither
                         // restored nor recorded as an error.
                         if (formSerial.DialogResult == DialogResult.Cancel)
@@ -1518,7 +1528,7 @@ namespace OneClickRestore
         private void GetPassword()
         {
             GetPasswordDialog dlgPassword = new GetPasswordDialog(mEncryptedKey);
-            dlgPassword.ShowDialog();
+            ShowOnPageThread(dlgPassword.ShowDialog);
             if (dlgPassword.DialogResult == DialogResult.OK)
             {
                 mPassword = dlgPassword.Password;

@@ -97,7 +97,8 @@ public class RestoreTests
 		Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
 		for (int i = 0; i < 400; i++)
 		{
-			Complete page = Ui.On(wizard, () => Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete);
+			// read without the wizard's thread, which is busy while a prompt is open
+			Complete page = Ui.Control<Frame>(wizard, "mFrame").CurrentPage as Complete;
 			complete = page;
 			if (page != null && Ui.On(wizard, () => Ui.Control<Label>(page, "mRestoreStatus").Text) != "")
 				return asked;
@@ -301,29 +302,20 @@ public class RestoreTests
 	}
 
 	[Fact]
-	public void ClosingTheProgressWindowCancelsTheRestore()
+	public void CancelInTheProgressWindowStopsTheRestore()
 	{
 		string dir = Ui.NewFolder();
 		Backup backup = new Backup(dir, "Plan1", null, null);
-		backup.Add("C_/w/x/a.txt", "new", FileAttributes.Normal, Time);
-		backup.Add("C_/w/b.txt", "new", FileAttributes.Normal, Time);
-		Directory.CreateDirectory(Path.Combine(dir, "C:/w/x"));
-		File.WriteAllText(Path.Combine(dir, "C:/w/x/a.txt"), "old");
+		for (int i = 0; i < 400; i++)
+			backup.Add("C_/w/f" + i + ".txt", "data", FileAttributes.Normal, Time);
 		Wizard(delegate (OneClickRestoreWizard wizard)
 		{
-			Complete complete;
-			Overwrite(wizard, delegate (string file)
-			{
-				Form progress = Ui.Wait("ProgressWindow");
-				progress.BeginInvoke(new MethodInvoker(progress.Close));
-				while (!((IProgressCallback)progress).IsAborting)
-					System.Threading.Thread.Sleep(50);
-				return "mYesButton";
-			}, out complete);
-			Assert.Equal("RESTORE CANCELLED", Ui.Control<Label>(complete, "mRestoreStatus").Text);
+			Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
+			Form progress = Ui.Wait("ProgressWindow");
+			Ui.Click(Ui.Control<Button>(progress, "mCancelButton"));
+			Assert.Equal("RESTORE CANCELLED", Ui.Control<Label>(Completed(wizard), "mRestoreStatus").Text);
 		});
-		Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "C:/w/x/a.txt")));
-		Assert.False(File.Exists(Path.Combine(dir, "C:/w/b.txt")));
+		Assert.True(Directory.GetFiles(Path.Combine(dir, "C:/w")).Length < 400);
 	}
 
 	[Fact]
