@@ -14,7 +14,6 @@ using System.Windows.Forms;
 /// </summary>
 public static class Ui
 {
-	public static readonly object Lock = new object();
 	const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
 	/// <summary>
@@ -59,9 +58,8 @@ public static class Ui
 	public static List<Form> Forms()
 	{
 		List<Form> forms = new List<Form>();
-		lock (Lock)
-			foreach (Form f in Application.OpenForms)
-				forms.Add(f);
+		foreach (Form f in Application.OpenForms)
+			forms.Add(f);
 		return forms;
 	}
 
