@@ -482,16 +482,6 @@ namespace OneClickRestore
 
 		public bool SetChildFont(Control c, string fontName, float fontSizeOffset)
 		{
-			// Set parent's font
-			try
-			{
-				c.Font			= new Font(fontName, c.Font.Size + fontSizeOffset, c.Font.Style);
-			}
-			catch
-			{
-				return false;
-			}
-
 			// Set all child control(s) font
 			foreach (Control child in c.Controls)
 			{
@@ -509,6 +499,17 @@ namespace OneClickRestore
 					// font.
 					return false;
 				}
+			}
+
+			// Set parent's font, after its children: a child that has no font of its own shows the
+			// parent's, and would shift twice.
+			try
+			{
+				c.Font			= new Font(fontName, c.Font.Size + fontSizeOffset, c.Font.Style);
+			}
+			catch
+			{
+				return false;
 			}
 
 			return true;

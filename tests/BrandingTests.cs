@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using OneClickRestore;
@@ -67,6 +68,41 @@ public class BrandingTests
 		});
 		Assert.Equal(new string[] { "Acme Restore", "24", "DejaVu Serif", "ffff0000", "ff0000ff", "ffffffff", "True", "ff0a141e",
 			"DejaVu Serif", "Acme Restore", "DejaVu Serif" }, seen);
+	}
+
+	static string Drawn(Font font)
+	{
+		using (Bitmap image = new Bitmap(120, 30))
+		using (Graphics g = Graphics.FromImage(image))
+		using (MemoryStream s = new MemoryStream())
+		{
+			g.Clear(Color.White);
+			g.DrawString("Restore", font, Brushes.Black, 0, 0);
+			image.Save(s, ImageFormat.Bmp);
+			return Convert.ToBase64String(s.ToArray());
+		}
+	}
+
+	[Fact]
+	public void BrandingFontOnlyInAFontFileIsAddedAndDrawnAtItsSize()
+	{
+		string config = Path.Combine(Ui.NewFolder(), "config");
+		Directory.CreateDirectory(config);
+		// DejaVu Serif under a family name that no installed font has (the names keep their length)
+		Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
+		Func<string, string> utf16 = name => latin1.GetString(Encoding.BigEndianUnicode.GetBytes(name));
+		string font = latin1.GetString(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSerif.ttf"));
+		font = font.Replace("DejaVu Serif", "Brandy Serif").Replace(utf16("DejaVu Serif"), utf16("Brandy Serif"));
+		File.WriteAllBytes(Path.Combine(config, "brandy.ttf"), latin1.GetBytes(font));
+		File.WriteAllText(Path.Combine(config, "OCRBranding.xml"), @"<ApplicationSettings>
+	<Section Name=""Font""><Key Name=""FontName"" Value=""Brandy Serif""/><Key Name=""FontFile"" Value=""brandy.ttf""/>
+		<Key Name=""FontSize"" Value=""10""/></Section>
+</ApplicationSettings>");
+		// FontSize is the wizard's size, and its controls, which show the wizard's font, take it too
+		string[] seen = Branded(wizard => new string[] { wizard.Font.Name, wizard.Font.Size.ToString(),
+			Ui.Control<Label>(Ui.Control<Frame>(wizard, "mFrame").HomePage, "mJobLocationLabel").Font.Size.ToString(),
+			(Drawn(wizard.Font) == Drawn(new Font("DejaVu Serif", wizard.Font.Size, wizard.Font.Style))).ToString() });
+		Assert.Equal(new string[] { "Brandy Serif", "10", "10", "True" }, seen);
 	}
 
 	[Fact]

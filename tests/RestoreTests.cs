@@ -305,16 +305,23 @@ public class RestoreTests
 	{
 		string dir = Ui.NewFolder();
 		Backup backup = new Backup(dir, "Plan1", null, null);
-		for (int i = 0; i < 400; i++)
+		for (int i = 0; i < 20; i++)
 			backup.Add("C_/w/f" + i + ".txt", "data", FileAttributes.Normal, Time);
+		// a pipe in a subfolder, restored before the folder's own files: its copy waits until the
+		// pipe is written
+		string pipe = Path.Combine(backup.Plan, "C_/w/sub/pipe");
+		backup.Add("C_/w/sub/pipe", "", FileAttributes.Normal, Time);
+		File.Delete(pipe);
+		System.Diagnostics.Process.Start("mkfifo", pipe).WaitForExit();
 		Wizard(delegate (OneClickRestoreWizard wizard)
 		{
 			Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
 			Form progress = Ui.Wait("ProgressWindow");
 			Ui.Click(Ui.Control<Button>(progress, "mCancelButton"));
+			File.OpenWrite(pipe).Close();
 			Assert.Equal("RESTORE CANCELLED", Ui.Control<Label>(Completed(wizard), "mRestoreStatus").Text);
 		});
-		Assert.True(Directory.GetFiles(Path.Combine(dir, "C:/w")).Length < 400);
+		Assert.Empty(Directory.GetFiles(Path.Combine(dir, "C:/w")));
 	}
 
 	[Fact]
