@@ -412,7 +412,7 @@ namespace OneClickRestore
                     // text, meaning no folder was ever chosen. Selection goes back to the original
                     // location so the restore target stays valid.
                     if (mNewRestoreLocRadioBtn.Text == MyResources.GetString("mNewRestoreLocRadioBtn.Text"))
-                        mOriginalLocRadioBtn.Select();
+                        mOriginalLocRadioBtn.Checked = true;
                 }
             }
             catch (SEHException SEHe)

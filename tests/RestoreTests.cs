@@ -32,7 +32,8 @@ public class RestoreTests
 	}
 
 	/// <summary>
-	/// Clicks a link or radio button of Selection that opens the folder dialog, and chooses path in it.
+	/// Clicks a link or radio button of Selection that opens the folder dialog, and chooses path in it
+	/// (with path null, cancels it).
 	/// </summary>
 	static void ChooseFolder(Form wizard, string control, string path)
 	{
@@ -48,6 +49,12 @@ public class RestoreTests
 		FolderBrowserDialog dialog = (FolderBrowserDialog)Ui.Get(selection, "mFolderBrowserDialog");
 		Form form = Ui.Wait("DialogForm");
 		TreeView tree = Ui.Control<TreeView>(dialog, "folderBrowserTreeView");
+		if (path == null)
+		{
+			Ui.Click(Ui.Control<Button>(dialog, "cancelButton"));
+			Ui.Gone(form);
+			return;
+		}
 		Ui.On(form, delegate
 		{
 			TreeNode node = (TreeNode)Activator.CreateInstance(tree.GetType().DeclaringType.GetNestedType("FBTreeNode", BindingFlags.NonPublic), new object[] { path });
@@ -133,7 +140,13 @@ public class RestoreTests
 		Directory.CreateDirectory(target);
 		Wizard(delegate (OneClickRestoreWizard wizard)
 		{
+			// a cancelled dialog with no folder chosen goes back to the original location; once one is chosen, it stays
+			RadioButton original = Ui.Control<RadioButton>(Selection(wizard), "mOriginalLocRadioBtn");
+			ChooseFolder(wizard, "mNewRestoreLocRadioBtn", null);
+			Assert.True(Ui.On(original, () => original.Checked));
 			ChooseFolder(wizard, "mNewRestoreLocRadioBtn", target);
+			ChooseFolder(wizard, "mNewRestoreLocRadioBtn", null);
+			Assert.False(Ui.On(original, () => original.Checked));
 			Complete complete = Restore(wizard);
 			Assert.Equal("RESTORE COMPLETE", Ui.Control<Label>(complete, "mRestoreStatus").Text);
 			Assert.Equal("New Location: " + target, Ui.Control<Control>(complete, "mRestoreLocation").Text);
