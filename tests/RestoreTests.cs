@@ -331,6 +331,9 @@ public class RestoreTests
 			Ui.Click(Ui.Control<Button>(wizard, "mButton2"));
 			Form progress = Ui.Wait("ProgressWindow");
 			Ui.Click(Ui.Control<Button>(progress, "mCancelButton"));
+			// the click is only queued: write the pipe once it has taken effect
+			for (int i = 0; i < 200 && !((IProgressCallback)progress).IsAborting; i++)
+				System.Threading.Thread.Sleep(50);
 			File.OpenWrite(pipe).Close();
 			Assert.Equal("RESTORE CANCELLED", Ui.Control<Label>(Completed(wizard), "mRestoreStatus").Text);
 		});
