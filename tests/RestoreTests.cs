@@ -246,6 +246,8 @@ public class RestoreTests
 				Assert.Equal("new", File.ReadAllText(Path.Combine(dir, file)));
 
 			Ui.Click(Ui.Control<Button>(wizard, "mButton1"));
+			for (int i = 0; i < 100 && !(Ui.Control<Frame>(wizard, "mFrame").CurrentPage is Selection); i++)
+				System.Threading.Thread.Sleep(50);
 			File.WriteAllText(Path.Combine(dir, "C:/w/x/b.txt"), "old");
 			asked = Overwrite(wizard, f => "mCancelButton", out complete);
 			Assert.Equal("a.txt ", asked);
