@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -42,7 +44,13 @@ public static class Ui
 			left.Reverse();
 			foreach (Form f in left)
 			{
-				try { f.BeginInvoke(new MethodInvoker(f.Close)); }
+				try
+				{
+					// Mono takes a dialog out of OpenForms before its loop ends, and a Close handled in that loop is lost.
+					for (int i = 0; i < 100 && On(f, () => new StackTrace().GetFrames().Count(s => s.GetMethod().Name == "RunLoop") > Application.OpenForms.Count); i++)
+						Thread.Sleep(50);
+					f.BeginInvoke(new MethodInvoker(f.Close));
+				}
 				catch (InvalidOperationException) { continue; }	// closed meanwhile
 				Gone(f);
 			}
