@@ -336,10 +336,16 @@ public class RestoreTests
 			// the click is only queued: write the pipe once it has taken effect
 			for (int i = 0; i < 200 && !((IProgressCallback)progress).IsAborting; i++)
 				System.Threading.Thread.Sleep(50);
-			File.OpenWrite(pipe).Close();
+			// it may also stop before it opens the pipe: opened read-write, the pipe waits for no reader
+			for (int i = 0; i < 200 && Ui.On(wizard, () => Ui.Control<Frame>(wizard, "mFrame").CurrentPage) is Selection; i++)
+			{
+				File.Open(pipe, FileMode.Open, FileAccess.ReadWrite).Close();
+				System.Threading.Thread.Sleep(50);
+			}
 			Assert.Equal("RESTORE CANCELLED", Ui.Control<Label>(Completed(wizard), "mRestoreStatus").Text);
 		});
-		Assert.Empty(Directory.GetFiles(Path.Combine(dir, "C:/w")));
+		string w = Path.Combine(dir, "C:/w");	// not made when the restore stopped before the pipe
+		Assert.True(!Directory.Exists(w) || Directory.GetFiles(w).Length == 0);
 	}
 
 	[Fact]
