@@ -336,7 +336,7 @@ public class RestoreTests
 			// the click is only queued: write the pipe once it has taken effect
 			for (int i = 0; i < 200 && !((IProgressCallback)progress).IsAborting; i++)
 				System.Threading.Thread.Sleep(50);
-			// it may also stop before it opens the pipe: opened read-write, the pipe waits for no reader
+			// the restore may also stop before it opens the pipe: opened read-write, the pipe waits for no reader
 			for (int i = 0; i < 200 && Ui.On(wizard, () => Ui.Control<Frame>(wizard, "mFrame").CurrentPage) is Selection; i++)
 			{
 				File.Open(pipe, FileMode.Open, FileAccess.ReadWrite).Close();
