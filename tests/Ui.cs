@@ -40,9 +40,8 @@ public static class Ui
 		{
 			try { script(); }
 			catch (Exception e) { error = e; }
-			List<Form> left = Forms();
-			left.Reverse();
-			foreach (Form f in left)
+			Form f;
+			for (int n = 0; n < 20 && (f = Forms().LastOrDefault()) != null; n++)
 			{
 				try
 				{
@@ -65,10 +64,10 @@ public static class Ui
 
 	public static List<Form> Forms()
 	{
-		List<Form> forms = new List<Form>();
-		foreach (Form f in Application.OpenForms)
-			forms.Add(f);
-		return forms;
+		// The windows' thread may change the list while it is read: it is then read again.
+		for (int i = 0; ; i++)
+			try { return Application.OpenForms.Cast<Form>().ToList(); }
+			catch (InvalidOperationException) when (i < 100) { }
 	}
 
 	/// <summary>
