@@ -341,7 +341,7 @@ namespace OneClickRestore
 		{
 			Hashtable info = (Hashtable)this.Frame.Tag;
 			string restorePath = (string)info["destination_folder"];
-			if((restorePath.Length != 0) || this.mRestoreLocationLinkLabel.Enabled)
+			if((restorePath.Length != 0) && this.mRestoreLocationLinkLabel.Enabled)
 			{
 				// The "explore" verb opens the folder in an Explorer window; 0 means there is no
 				// owner window.
@@ -404,7 +404,7 @@ namespace OneClickRestore
                                 break;
                             }
                         }
-                        str = str.Insert(x + 1, "\r");
+                        str = str.Insert(x + 1 + str.Length - original.Length, "\r");
                         x += 50;
                     }
 

@@ -241,9 +241,8 @@ namespace OneClickRestore
 			string cryptoAlgorithm = "3DES";
 
 			// Create file streams.
-			Stream fsInput = new FileStream(srcFileName, FileMode.Open, FileAccess.Read);
-			Stream fsOutput = new FileStream(destFileName, FileMode.Create, FileAccess.Write);
-
+			using (Stream fsInput = new FileStream(srcFileName, FileMode.Open, FileAccess.Read))
+			using (Stream fsOutput = new FileStream(destFileName, FileMode.Create, FileAccess.Write))
 			using (System.Security.Cryptography.SymmetricAlgorithm decryptingAlgorithm = System.Security.Cryptography.SymmetricAlgorithm.Create(cryptoAlgorithm))
 			{
 				decryptingAlgorithm.Key = key;

@@ -39,13 +39,15 @@ namespace OneClickRestore
 				}
 
 
-				Process myProcess = new Process();
-				myProcess.StartInfo.FileName = programFile;
-				myProcess.StartInfo.Arguments = url == null ? url : "\"" + url.Replace("\"", "%22") + "\"";
-				myProcess.Start();
+				using (Process myProcess = new Process())
+				{
+					myProcess.StartInfo.FileName = programFile;
+					myProcess.StartInfo.Arguments = url == null ? url : "\"" + url.Replace("\"", "%22") + "\"";
+					myProcess.Start();
 
 				
-				return myProcess.Id;
+					return myProcess.Id;
+				}
 			}
 			catch(System.Exception e)
 			{
@@ -65,10 +67,12 @@ namespace OneClickRestore
 			try
 			{
 				key = Registry.ClassesRoot.OpenSubKey(@"HTTP\shell\open\command", false);
+				if (key == null || key.GetValue(null) == null)
+					return browser;
 
 				//trim off quotes
 				browser = key.GetValue(null).ToString().ToLower().Replace("\"", "");
-				if (!browser.EndsWith("exe")) 
+				if (!browser.EndsWith("exe") && browser.LastIndexOf(".exe") != -1)
 				{
 					//get rid of everything after the ".exe"
 					browser = browser.Substring(0,browser.LastIndexOf(".exe")+4);

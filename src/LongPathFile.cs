@@ -155,6 +155,8 @@ namespace OneClickRestore
             else
             {
                 int r = Win32Native.GetFileAttributes(LongPath.PathToLongPath(path));
+                if (r == -1)
+                    Win32Native.WinIOError(Marshal.GetLastWin32Error(), path);
                 return (FileAttributes)r;
             }
         }
@@ -187,7 +189,7 @@ namespace OneClickRestore
                 FileAccess.Write,
                 FileShare.Read,
                 Win32Native.NULL,
-                FileMode.OpenOrCreate,
+                FileMode.Create,
                 FileAttributes.Normal,
                 Win32Native.NULL);
 

@@ -457,7 +457,7 @@ namespace OneClickRestore
 				fontSizeOffset			= fontSizeDelta - oldFontSize;
 
 			// Create the new font
-			Font f						= new Font(fontName, c.Font.Size - fontSizeOffset, c.Font.Style);
+			Font f						= new Font(fontName, c.Font.Size + fontSizeOffset, c.Font.Style);
 			// Font substitutes another family when the name isn't installed, so a name mismatch
 			// means the font must be registered from the FontFile entry first.
 			if (f.Name != fontName)
@@ -472,9 +472,10 @@ namespace OneClickRestore
 			}
 
 			// Re-create the new font
-			f							= new Font(fontName, c.Font.Size);
-			if (f.Name != fontName)
-				return false;
+			f.Dispose();
+			using (f					= new Font(fontName, c.Font.Size))
+				if (f.Name != fontName)
+					return false;
 
 			SetChildFont(c, fontName, fontSizeOffset);
 			return true;
@@ -562,11 +563,13 @@ namespace OneClickRestore
 			mBrandingXml	= new XmlDocument();
 			try
 			{
-				XmlTextReader r	= new XmlTextReader(fName);
-				// With no resolver, the file cannot pull in external DTDs or entities.
-				r.XmlResolver	= null;
-				mBrandingXml.Load(r);
-				r.Close();
+				using (XmlTextReader r	= new XmlTextReader(fName))
+				{
+					// With no resolver, the file cannot pull in external DTDs or entities.
+					r.XmlResolver	= null;
+					mBrandingXml.Load(r);
+					r.Close();
+				}
 			}
 			catch (System.Exception)
 			{

@@ -143,6 +143,7 @@ namespace OneClickRestore
 				mURL = url;
 
 				InternetBrowser.LaunchBrowser(mURL);
+				bRedirected = true;
 			}
 			catch (Exception e)
 			{

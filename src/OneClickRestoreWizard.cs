@@ -280,7 +280,8 @@ namespace OneClickRestore
 				}
 				catch
 				{
-                    semaphore.close();
+                    if (semaphore != null)
+                        semaphore.close();
                     return;
 				}
 

@@ -791,17 +791,17 @@ namespace OneClickRestore
                             this.mInstanceNameRegex.IsMatch(file.Name))
                             continue;
 
-                        // GetFileInstance returns null on failure. The StoreLocation access then
-                        // throws, and the per-file catch records the error.
-                        FileInstance origFile = this.GetFileInstance(file.FullName);
-                        sourceFileName = Decryptor.GetEncryptedFilePath(new DirectoryInfo(mBackupRootPath), origFile.StoreLocation);
-
                         // Find the last occurance of ".dcm" in the file name and 
                         // and check if the file needs to be overwritten
                         int index = file.Name.LastIndexOf(".dcm");
                         // Files without ".dcm" in their name are not descriptors and are silently
                         // skipped.
                         if (index == -1) continue;
+
+                        // GetFileInstance returns null on failure. The StoreLocation access then
+                        // throws, and the per-file catch records the error.
+                        FileInstance origFile = this.GetFileInstance(file.FullName);
+                        sourceFileName = Decryptor.GetEncryptedFilePath(new DirectoryInfo(mBackupRootPath), origFile.StoreLocation);
                         justFileName = file.Name.Substring(0, index);
                         if (justFileName.StartsWith("."))
                             justFileName = justFileName.Substring(1);

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using OneClickRestore;
 using Xunit;
 
@@ -54,19 +55,19 @@ public class BrandingTests
 	<Section Name=""Color""><Key Name=""LinkColor"" Value=""255,0,0""/><Key Name=""WindowBackColor"" Value=""10, 20, 30""/>
 		<Key Name=""ButtonBackColor"" Value=""0,0,255""/><Key Name=""ButtonTextColor"" Value=""255,255,255""/></Section>
 	<Section Name=""Image""><Key Name=""TopPanelImage"" Value=""top.png""/><Key Name=""RestoreIcon"" Value=""app.ico""/></Section>
-	<Section Name=""Font""><Key Name=""FontName"" Value=""DejaVu Serif""/></Section>
+	<Section Name=""Font""><Key Name=""FontName"" Value=""DejaVu Serif""/><Key Name=""FontSize"" Value=""20""/></Section>
 </ApplicationSettings>");
 		string[] seen = Branded(delegate (OneClickRestoreWizard wizard)
 		{
 			Page selection = Ui.Control<Frame>(wizard, "mFrame").HomePage;
 			Button cancel = Ui.Control<Button>(wizard, "mButton1");
 			Form dialog = new OverwriteFileDlg("x");
-			return new string[] { wizard.Text, wizard.Icon.Width.ToString(), wizard.Font.Name,
+			return new string[] { wizard.Text, wizard.Icon.Width.ToString(), wizard.Font.Name, wizard.Font.Size.ToString(),
 				Ui.Control<System.Windows.Forms.LinkLabel>(wizard, "mHelpLinkLabel").LinkColor.Name, cancel.BackColor.Name, cancel.ForeColor.Name,
 				(Ui.Control<Panel>(wizard, "mTopPanel").BackgroundImage != null).ToString(), selection.BackColor.Name, selection.Font.Name,
 				dialog.Text, dialog.Font.Name };
 		});
-		Assert.Equal(new string[] { "Acme Restore", "24", "DejaVu Serif", "ffff0000", "ff0000ff", "ffffffff", "True", "ff0a141e",
+		Assert.Equal(new string[] { "Acme Restore", "24", "DejaVu Serif", "20", "ffff0000", "ff0000ff", "ffffffff", "True", "ff0a141e",
 			"DejaVu Serif", "Acme Restore", "DejaVu Serif" }, seen);
 	}
 
@@ -202,5 +203,18 @@ public class LandingTests
 			Ui.On(box, () => clicked.Invoke(box, new object[] { link, null }));
 		}));
 		Assert.Equal("http://support.example/kb/1", url);
+
+		// with no browser registered, none is named, and LaunchBrowser starts its default
+		string command = (string)Registry.ClassesRoot.OpenSubKey(@"HTTP\shell\open\command").GetValue(null);
+		Registry.ClassesRoot.DeleteSubKey(@"HTTP\shell\open\command");
+		try
+		{
+			Assert.Equal("", InternetBrowser.GetDefaultBrowser());
+		}
+		finally
+		{
+			using (RegistryKey k = Registry.ClassesRoot.CreateSubKey(@"HTTP\shell\open\command"))
+				k.SetValue(null, command);
+		}
 	}
 }
