@@ -34,7 +34,6 @@ namespace OneClickRestore
 		public static void ReadStreamForFile(string sourceFile, Stream outputStream)
 		{
 			byte[] buffer = new byte[2048];
-			int bufferSize = 0;
 			using(FileStream decryptingStream = LongPathFile.OpenRead(sourceFile))
 			{
 				while(true)
@@ -44,7 +43,6 @@ namespace OneClickRestore
 					{
 						break;
 					}
-					bufferSize += bytesRead;
 					outputStream.Write(buffer, 0, bytesRead);
 				}
 				decryptingStream.Close();
@@ -129,8 +127,7 @@ namespace OneClickRestore
 			byte[] encryptedEncryptionBytes = GetBytes(encryptedEncryptionKey, out numDiscarded);
 			
 			// call central 3DES decrypt routine
-			byte[] encryptionKey = DecryptBytes(encryptedEncryptionBytes, theKey);
-		return encryptionKey;
+			return DecryptBytes(encryptedEncryptionBytes, theKey);
 		}
 
 		public static byte[] DecryptBytes(byte[] encryptedBytes, byte[] key)
@@ -146,8 +143,7 @@ namespace OneClickRestore
 						decryptingStream.Write(encryptedBytes, 0, encryptedBytes.Length);
 						decryptingStream.Close();
 					}
-					byte[] resultBytes = decryptingMemoryStream.ToArray();
-					return resultBytes;
+					return decryptingMemoryStream.ToArray();
 				}
 			}
 		}
@@ -213,8 +209,7 @@ namespace OneClickRestore
 		{
 			if (hex.Length > 2 || hex.Length <= 0)
 				throw new ArgumentException("hex must be 1 or 2 characters in length");
-				byte newByte = byte.Parse(hex, NumberStyles.HexNumber);
-			return newByte;
+			return byte.Parse(hex, NumberStyles.HexNumber);
 		}
 
 		public static void GetEncryptionKeyAndSalt(string password, out byte[] key, out byte[] salt)

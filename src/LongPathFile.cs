@@ -111,8 +111,7 @@ namespace OneClickRestore
 
             if (path.Length < MAX_PATH)
             {
-                FileStream fs = File.Create(path, bufferSize);
-                return fs;
+                return File.Create(path, bufferSize);
             }
             return InternalCreate(path, bufferSize);
         }
@@ -200,8 +199,7 @@ namespace OneClickRestore
             }
             else
             {
-                FileStream fs = new FileStream(handle, FileAccess.Write, true, bufferSize, false);
-                return fs;
+                return new FileStream(handle, FileAccess.Write, true, bufferSize, false);
             }
 
             throw new IOException("failed to create file"); 
@@ -228,9 +226,7 @@ namespace OneClickRestore
             }
             else
             {
-                FileStream fs = new FileStream( handle, FileAccess.Read, true, bufferSize, false);
-
-                return fs;
+                return new FileStream(handle, FileAccess.Read, true, bufferSize, false);
             }
 
             throw new IOException("failed to open file");

@@ -325,8 +325,6 @@ namespace OneClickRestore
                 // example, "E:\" becomes "E:", as in DeviceID="E:".
                 localDrivePath = localDrivePath.Substring(0, localDrivePath.Length - 1);
 
-                ManagementObject deviceDiskPartition;
-                ManagementObject diskPartitionDrive;
                 object diskPartition = null; 
                 object diskDrive = null;
 
@@ -337,9 +335,8 @@ namespace OneClickRestore
 
                     foreach (ManagementObject oPartition in msdTopartition.Get())
                     {
-                        deviceDiskPartition = (ManagementObject)oPartition;
-                        object AntecedentPartition = deviceDiskPartition["Antecedent"];
-                        object DependentPartition = deviceDiskPartition["Dependent"];
+                        object AntecedentPartition = oPartition["Antecedent"];
+                        object DependentPartition = oPartition["Dependent"];
 
                         // This is a plain substring match on the reference text, and the first hit
                         // wins.
@@ -356,9 +353,8 @@ namespace OneClickRestore
 
                     foreach (ManagementObject oPartition in msdtoDrive.Get())
                     {
-                        diskPartitionDrive = (ManagementObject)oPartition;
-                        object AntecedentDrive = diskPartitionDrive["Antecedent"];
-                        object DependentDrive = diskPartitionDrive["Dependent"];
+                        object AntecedentDrive = oPartition["Antecedent"];
+                        object DependentDrive = oPartition["Dependent"];
 
                         // Equals compares the two association values, both WMI reference strings,
                         // so the partition references must be identical.
@@ -372,10 +368,9 @@ namespace OneClickRestore
                     ManagementObjectSearcher msdDriveDetails = new ManagementObjectSearcher("root\\CIMV2", "SELECT DeviceID,InterfaceType,MediaType FROM Win32_DiskDrive");
                     foreach (ManagementObject oDriveDetails in msdDriveDetails.Get())
                     {
-                        ManagementObject oDrivePartitionDetails = (ManagementObject)oDriveDetails;
-                        object DeviceID = oDrivePartitionDetails["DeviceID"];
-                        object InterfaceType = oDrivePartitionDetails["InterfaceType"];
-                        object MediaType = oDrivePartitionDetails["MediaType"];
+                        object DeviceID = oDriveDetails["DeviceID"];
+                        object InterfaceType = oDriveDetails["InterfaceType"];
+                        object MediaType = oDriveDetails["MediaType"];
                         // The leading "\\.\" is trimmed from the device ID. For example,
                         // "\\.\PHYSICALDRIVE1" becomes "PHYSICALDRIVE1" so it can be found inside
                         // the drive reference.

@@ -1068,8 +1068,7 @@ namespace OneClickRestore
         {
             try
             {
-                FileInstance fi = new FileInstance(dcmFile);
-                return fi;
+                return new FileInstance(dcmFile);
             }
             catch (Exception e)
             {
@@ -1220,8 +1219,7 @@ namespace OneClickRestore
             {
                 string driveLetter = Path.GetPathRoot(root);
                 MDriveInfo drive = new MDriveInfo(driveLetter);
-                long space = (long)drive.FreeSpace;
-                return space;
+                return (long)drive.FreeSpace;
             }
             catch (Exception ex)
             {
