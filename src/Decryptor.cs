@@ -253,7 +253,7 @@ namespace OneClickRestore
 				// Read bytes from the input file.
 					do 
 					{
-						data = fsInput.Read(buffer, 0, 1024);
+						data = fsInput.Read(buffer, 0, buffer.Length);
 
 						// Output to crypto stream.
 						cryptoStream.Write(buffer, 0, data);

@@ -65,8 +65,8 @@ namespace OneClickRestore
 			DirectoryInfo rootDirInfo = new DirectoryInfo(rootpath);
 
 			/* The output parameters of the GetVolumeInformation() API */
-			StringBuilder volLabelBuf = new StringBuilder(260);		/* Buffer to the volume label */
-			StringBuilder volSysBuf = new StringBuilder(260);		/* Buffer to the file system type */	
+			StringBuilder volLabelBuf = new StringBuilder(LongPathFile.MAX_PATH);		/* Buffer to the volume label */
+			StringBuilder volSysBuf = new StringBuilder(LongPathFile.MAX_PATH);		/* Buffer to the file system type */	
 
 
 			
