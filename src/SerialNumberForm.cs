@@ -13,8 +13,8 @@ namespace OneClickRestore
 		private System.Windows.Forms.PictureBox mLogoPic;
 		private System.Windows.Forms.Button mCancelButton;
 		private System.Windows.Forms.Button mOKButton;
-		private System.Windows.Forms.Label label2;
-		private System.Windows.Forms.Label label5;
+		private System.Windows.Forms.Label mProductKeyPromptLabel;
+		private System.Windows.Forms.Label mProductKeyLabel;
 		private System.Windows.Forms.TextBox mSerialTextBox1;
 		private System.Windows.Forms.TextBox mSerialTextBox2;
 		private System.Windows.Forms.TextBox mSerialTextBox3;
@@ -40,8 +40,8 @@ namespace OneClickRestore
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SerialNumberForm));
 			this.mCancelButton = new System.Windows.Forms.Button();
 			this.mOKButton = new System.Windows.Forms.Button();
-			this.label2 = new System.Windows.Forms.Label();
-			this.label5 = new System.Windows.Forms.Label();
+			this.mProductKeyPromptLabel = new System.Windows.Forms.Label();
+			this.mProductKeyLabel = new System.Windows.Forms.Label();
 			this.mSerialTextBox1 = new System.Windows.Forms.TextBox();
 			this.mSerialTextBox2 = new System.Windows.Forms.TextBox();
 			this.mSerialTextBox3 = new System.Windows.Forms.TextBox();
@@ -73,19 +73,19 @@ namespace OneClickRestore
 			this.mOKButton.UseVisualStyleBackColor = false;
 			this.mOKButton.Click += new System.EventHandler(this.mOKButton_Click);
 			// 
-			// label2
+			// mProductKeyPromptLabel
 			// 
-			this.label2.BackColor = System.Drawing.Color.Transparent;
-			resources.ApplyResources(this.label2, "label2");
-			this.label2.ForeColor = System.Drawing.Color.Black;
-			this.label2.Name = "label2";
+			this.mProductKeyPromptLabel.BackColor = System.Drawing.Color.Transparent;
+			resources.ApplyResources(this.mProductKeyPromptLabel, "mProductKeyPromptLabel");
+			this.mProductKeyPromptLabel.ForeColor = System.Drawing.Color.Black;
+			this.mProductKeyPromptLabel.Name = "mProductKeyPromptLabel";
 			// 
-			// label5
+			// mProductKeyLabel
 			// 
-			this.label5.BackColor = System.Drawing.Color.Transparent;
-			resources.ApplyResources(this.label5, "label5");
-			this.label5.ForeColor = System.Drawing.Color.Black;
-			this.label5.Name = "label5";
+			this.mProductKeyLabel.BackColor = System.Drawing.Color.Transparent;
+			resources.ApplyResources(this.mProductKeyLabel, "mProductKeyLabel");
+			this.mProductKeyLabel.ForeColor = System.Drawing.Color.Black;
+			this.mProductKeyLabel.Name = "mProductKeyLabel";
 			// 
 			// mSerialTextBox1
 			// 
@@ -143,10 +143,10 @@ namespace OneClickRestore
 			this.Controls.Add(this.mSerialTextBox3);
 			this.Controls.Add(this.mSerialTextBox1);
 			this.Controls.Add(this.mSerialTextBox2);
-			this.Controls.Add(this.label5);
+			this.Controls.Add(this.mProductKeyLabel);
 			this.Controls.Add(this.mCancelButton);
 			this.Controls.Add(this.mOKButton);
-			this.Controls.Add(this.label2);
+			this.Controls.Add(this.mProductKeyPromptLabel);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
@@ -195,11 +195,11 @@ namespace OneClickRestore
 
 			ocrBranding.SetFont(this);
 			ocrBranding.SetWindowIcon(this);
-			bool keepDefaultBackground = ocrBranding.SetWindowBackground(this);
-			if (keepDefaultBackground)
+			bool bBackgroundSet = ocrBranding.SetWindowBackground(this);
+			if (bBackgroundSet)
 			{
-				ocrBranding.SetRegularTextColor(this.label2);
-				ocrBranding.SetRegularTextColor(this.label5);
+				ocrBranding.SetRegularTextColor(this.mProductKeyPromptLabel);
+				ocrBranding.SetRegularTextColor(this.mProductKeyLabel);
 			}
 			ocrBranding.SetImage(this.mLogoPic);
 			ocrBranding.SetButton(this.mOKButton);
