@@ -426,10 +426,10 @@ namespace OneClickRestore
 
         private void mRestoreMsgList_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            System.Windows.Forms.ListView lvi = (System.Windows.Forms.ListView)sender;
+            System.Windows.Forms.ListView listView = (System.Windows.Forms.ListView)sender;
             string str = null;
-            if (lvi.SelectedItems.Count > 0)
-                str = lvi.SelectedItems[0].SubItems[2].Text;
+            if (listView.SelectedItems.Count > 0)
+                str = listView.SelectedItems[0].SubItems[2].Text;
             if (str == null)
                 str = String.Empty;
             this.mRestoreMsgDetails.Text = str; 

@@ -34,18 +34,18 @@ namespace OneClickRestore
 		public static void ReadStreamForFile(string sourceFile, Stream outputStream)
 		{
 			byte[] buffer = new byte[2048];
-			using(FileStream decryptingStream = LongPathFile.OpenRead(sourceFile))
+			using(FileStream inputStream = LongPathFile.OpenRead(sourceFile))
 			{
 				while(true)
 				{
-					int bytesRead = decryptingStream.Read(buffer, 0, buffer.Length);
+					int bytesRead = inputStream.Read(buffer, 0, buffer.Length);
 					if(bytesRead == 0)
 					{
 						break;
 					}
 					outputStream.Write(buffer, 0, bytesRead);
 				}
-				decryptingStream.Close();
+				inputStream.Close();
 			}
 		}
 
@@ -65,13 +65,13 @@ namespace OneClickRestore
 			mReadMeFile = new XmlDocument();
 			mReadMeFile.XmlResolver = null;
 
-			using (MemoryStream decryptingStream = new MemoryStream())
+			using (MemoryStream readMeStream = new MemoryStream())
 			{
 				try
 				{
-					ReadStreamForFile(readMe, decryptingStream);
-					decryptingStream.Seek(0, SeekOrigin.Begin);
-					mReadMeFile.Load(decryptingStream);
+					ReadStreamForFile(readMe, readMeStream);
+					readMeStream.Seek(0, SeekOrigin.Begin);
+					mReadMeFile.Load(readMeStream);
 				}
 				catch(System.Exception)
 				{
@@ -83,11 +83,11 @@ namespace OneClickRestore
 
 		public static string GetEncryptedKey(DirectoryInfo sourceDir)
 		{
-			string owner = string.Empty;
+			string encryptedKey = string.Empty;
 			mReadMeFile = null;
 			if(!GetReadMe(sourceDir.FullName))
 			{
-				return owner;
+				return encryptedKey;
 			}
 
 			try
@@ -95,9 +95,9 @@ namespace OneClickRestore
 				XmlElement node = (XmlElement)mReadMeFile.SelectSingleNode("descendant::EncryptionKey");
 				if (node != null)
 				{
-					owner = node.InnerXml;
+					encryptedKey = node.InnerXml;
 				}
-				return owner;
+				return encryptedKey;
 			}
 			catch(XmlException)
 			{

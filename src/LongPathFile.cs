@@ -138,10 +138,10 @@ namespace OneClickRestore
 
                 if (!r)
                 {
-                    int hr = Marshal.GetLastWin32Error();
-                    if (hr == ERROR_INVALID_PARAMETER || hr == ERROR_ACCESS_DENIED)
+                    int errorCode = Marshal.GetLastWin32Error();
+                    if (errorCode == ERROR_INVALID_PARAMETER || errorCode == ERROR_ACCESS_DENIED)
                         throw new ArgumentException("Invalid file attributes");
-                    Win32Native.WinIOError(hr, path);
+                    Win32Native.WinIOError(errorCode, path);
                 }
             }
         }
@@ -194,8 +194,8 @@ namespace OneClickRestore
 
             if (handle == Win32Native.INVALID_HANDLE_VALUE)
             {
-                int hr = Marshal.GetLastWin32Error();
-                Win32Native.WinIOError(hr, path); 
+                int errorCode = Marshal.GetLastWin32Error();
+                Win32Native.WinIOError(errorCode, path); 
             }
             else
             {
@@ -221,8 +221,8 @@ namespace OneClickRestore
 
             if (handle == Win32Native.INVALID_HANDLE_VALUE)
             {
-                int hr = Marshal.GetLastWin32Error();
-                Win32Native.WinIOError(hr, path);
+                int errorCode = Marshal.GetLastWin32Error();
+                Win32Native.WinIOError(errorCode, path);
             }
             else
             {

@@ -447,14 +447,14 @@ namespace OneClickRestore
 				return false;
 			
 			// FontSize must be an integer string.
-			int fontSizeDelta			= System.Convert.ToInt32(GetXmlStr(FONT_SECTION, FontType.FontSize.ToString(), "0"));
+			int fontSize				= System.Convert.ToInt32(GetXmlStr(FONT_SECTION, FontType.FontSize.ToString(), "0"));
 			float oldFontSize			= c.Font.Size;
 			float fontSizeOffset		= 0;
 			// A positive FontSize is the target size for this control, and children shift by the
 			// same amount. For example, FontSize 10 on an 8.25 control gives an offset of 1.75, so
 			// a child at 12 becomes 13.75. With 0 or no entry, sizes are kept.
-			if (fontSizeDelta > 0)
-				fontSizeOffset			= fontSizeDelta - oldFontSize;
+			if (fontSize > 0)
+				fontSizeOffset			= fontSize - oldFontSize;
 
 			// Create the new font
 			Font f						= new Font(fontName, c.Font.Size + fontSizeOffset, c.Font.Style);

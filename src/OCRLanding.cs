@@ -38,7 +38,7 @@ namespace OneClickRestore
 		{
 			try
 			{
-				string cellID = string.Empty;
+				string eSellerID = string.Empty;
 				string cultureInfo = string.Empty;
 				string build = string.Empty;
 				string buildType = string.Empty;
@@ -72,7 +72,7 @@ namespace OneClickRestore
 				// VersionInfo instead.
 				if (s.XmlDoc != null)
 				{
-					cellID = s.GetSettingsStr("eSellerID", string.Empty);
+					eSellerID = s.GetSettingsStr("eSellerID", string.Empty);
 					cultureInfo = s.GetSettingsStr("Lang", string.Empty);
 					build = s.GetSettingsStr("BuildVersion", string.Empty);
 					buildType = s.GetSettingsStr("BuildType", string.Empty);
@@ -81,7 +81,7 @@ namespace OneClickRestore
 				else
 				{
 					s = new Settings(System.IO.Path.Combine("config", mBackMeUpXML));
-					cellID = s.GetSettingsStr("eSellerate", "eSellerId", string.Empty);
+					eSellerID = s.GetSettingsStr("eSellerate", "eSellerId", string.Empty);
 					cultureInfo = System.Configuration.ConfigurationManager.AppSettings["CurrentUICulture"];
 					VersionInfo v = new VersionInfo();
 					build = v.GetBuildVersion();
@@ -91,7 +91,7 @@ namespace OneClickRestore
 
 				// If any one value is empty, all five are replaced by the fixed defaults. They are
 				// never mixed with the values that were found.
-				if(cellID == string.Empty
+				if(eSellerID == string.Empty
 					|| cultureInfo == string.Empty
 					|| build == string.Empty
 					|| buildType == string.Empty
@@ -101,7 +101,7 @@ namespace OneClickRestore
 				}
 				else
 				{
-					mURL = mLandingPHP + string.Format(mParams, pg.ToString(), cellID, cultureInfo, build, buildType, productType);
+					mURL = mLandingPHP + string.Format(mParams, pg.ToString(), eSellerID, cultureInfo, build, buildType, productType);
 				}
 			}
 			catch (Exception e)
@@ -115,21 +115,21 @@ namespace OneClickRestore
 		#region public static methods
 		public static string LandingURL(OCRLanding.PageType pg)
 		{
-			OCRLanding ll = new OCRLanding(pg, null);
-			return ll.mURL;
+			OCRLanding landing = new OCRLanding(pg, null);
+			return landing.mURL;
 		}
 
 		public static bool DoRedirectLanding(OCRLanding.PageType pg, Selection select)
 		{
-			OCRLanding ll = new OCRLanding(pg, select);
-			return ll.Redirect(ll.mURL);
+			OCRLanding landing = new OCRLanding(pg, select);
+			return landing.Redirect(landing.mURL);
 		}
 
 		public static bool DoRedirectLanding(string url)
 		{
 			// pass in a complete url
-			OCRLanding ll = new OCRLanding(url);
-			return ll.Redirect(ll.mURL);
+			OCRLanding landing = new OCRLanding(url);
+			return landing.Redirect(landing.mURL);
 		}
 		#endregion
 

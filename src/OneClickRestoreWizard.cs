@@ -237,8 +237,8 @@ namespace OneClickRestore
 
 			// This fallback name keeps the error dialogs below readable when branding cannot be
 			// loaded.
-			string mProductName = "OneClick Restore";
-			try { mProductName = OCRBranding.Instance.GetName(OCRBranding.NameType.OneClickRestore); }
+			string productName = "OneClick Restore";
+			try { productName = OCRBranding.Instance.GetName(OCRBranding.NameType.OneClickRestore); }
 			catch {}
 
 			try
@@ -251,13 +251,13 @@ namespace OneClickRestore
 			catch (Exception e)
 			{
 				DBG.ERROR("### OneClickRestoreWizard::Main() - Error reading .config file - " + e.ToString());
-				MessageBox.Show(String.Format(resources.GetString("LaunchErrorMsg.Text"), mProductName) + "  (OCR.exe.config)", String.Format(resources.GetString("LaunchErrorCaption.Text"), mProductName), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(String.Format(resources.GetString("LaunchErrorMsg.Text"), productName) + "  (OCR.exe.config)", String.Format(resources.GetString("LaunchErrorCaption.Text"), productName), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return;
 			}
 
 			try
 			{
-				DBG.INFO("OneClickRestoreWizard::Main() - Starting " + mProductName);
+				DBG.INFO("OneClickRestoreWizard::Main() - Starting " + productName);
 				
 				// Check that valid OS is running, and manage semaphore so only one OCR instance running at a time
 				bool success = Win32Native.IsSupportedOS();
@@ -266,7 +266,7 @@ namespace OneClickRestore
 				// any window is created.
 				if (!success)
 				{
-					MessageBox.Show(String.Format(resources.GetString("UnsupportedOperatingSystemMsg.Text"), mProductName), resources.GetString("UnsupportedOperatingSystemCaption.Text"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+					MessageBox.Show(String.Format(resources.GetString("UnsupportedOperatingSystemMsg.Text"), productName), resources.GetString("UnsupportedOperatingSystemCaption.Text"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					return;
 				}
 
@@ -291,7 +291,7 @@ namespace OneClickRestore
 			}
 			catch
 			{
-				MessageBox.Show(String.Format(resources.GetString("LaunchErrorMsg.Text"), mProductName), String.Format(resources.GetString("LaunchErrorCaption.Text"), mProductName), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(String.Format(resources.GetString("LaunchErrorMsg.Text"), productName), String.Format(resources.GetString("LaunchErrorCaption.Text"), productName), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 		}
 

@@ -73,8 +73,8 @@ namespace OneClickRestore
 
 			ocrBranding.SetFont(this);
 			ocrBranding.SetWindowIcon(this);
-			bool keepDefaultBackground = ocrBranding.SetWindowBackground(this);
-			if (keepDefaultBackground)
+			bool bBackgroundSet = ocrBranding.SetWindowBackground(this);
+			if (bBackgroundSet)
 			{
 				ocrBranding.SetRegularTextColor(mBackupPlanLabel);
 				ocrBranding.SetRegularTextColor(mSubFolderRestorePrompt);
