@@ -25,7 +25,7 @@ namespace OneClickRestore
 		private string mProductName;
 
 		private System.Windows.Forms.LinkLabel mRestoreLocationLinkLabel;
-        private System.Windows.Forms.ToolTip toolTip1;
+        private System.Windows.Forms.ToolTip mRestoreMsgToolTip;
         private System.Windows.Forms.Label mRestoreResultLabel;
         private System.Windows.Forms.Label mRestoreStatusLabel;
         private System.Windows.Forms.PictureBox mPic;
@@ -66,7 +66,7 @@ namespace OneClickRestore
             this.mPic = new System.Windows.Forms.PictureBox();
             this.mRestoreMsgLabel = new System.Windows.Forms.Label();
             this.mRestoreLocation = new System.Windows.Forms.LinkLabel();
-            this.toolTip1 = new System.Windows.Forms.ToolTip(this.components);
+            this.mRestoreMsgToolTip = new System.Windows.Forms.ToolTip(this.components);
             this.mLeftPanel = new System.Windows.Forms.Panel();
             this.mRightPanel.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.mPic)).BeginInit();
@@ -162,11 +162,11 @@ namespace OneClickRestore
             this.mRestoreLocation.UseCompatibleTextRendering = true;
             this.mRestoreLocation.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.mRestoreLocation_LinkClicked);
             // 
-            // toolTip1
+            // mRestoreMsgToolTip
             // 
-            this.toolTip1.AutoPopDelay = 5000;
-            this.toolTip1.InitialDelay = 1000;
-            this.toolTip1.ReshowDelay = 500;
+            this.mRestoreMsgToolTip.AutoPopDelay = 5000;
+            this.mRestoreMsgToolTip.InitialDelay = 1000;
+            this.mRestoreMsgToolTip.ReshowDelay = 500;
             // 
             // mLeftPanel
             // 
@@ -372,7 +372,7 @@ namespace OneClickRestore
             if (str == null)
             {
                 // Away from the rows no tip shows.
-                toolTip1.Hide(this.mRestoreMsgList);
+                mRestoreMsgToolTip.Hide(this.mRestoreMsgList);
             }
             else
             {
@@ -408,9 +408,9 @@ namespace OneClickRestore
                         x += 50;
                     }
 
-                    toolTip1.IsBalloon = false;
+                    mRestoreMsgToolTip.IsBalloon = false;
                     // The tip sits under the pointer, two row heights below the row's top.
-                    toolTip1.Show(str, this.mRestoreMsgList, e.X, lvi.Position.Y + (lvi.Bounds.Height * 2));
+                    mRestoreMsgToolTip.Show(str, this.mRestoreMsgList, e.X, lvi.Position.Y + (lvi.Bounds.Height * 2));
                 }
 
                 catch
@@ -421,7 +421,7 @@ namespace OneClickRestore
         }
         private void mRestoreMsgList_MouseLeave(object sender, System.EventArgs e)
         {
-            toolTip1.Hide(this.mRestoreMsgList);
+            mRestoreMsgToolTip.Hide(this.mRestoreMsgList);
         }
 
         private void mRestoreMsgList_SelectedIndexChanged(object sender, System.EventArgs e)
